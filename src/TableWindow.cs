@@ -545,8 +545,8 @@ namespace CardTable
         {
             Note(PileId.Stock);
             Note(PileId.Waste);
-            for (int i = 0; i < Solitaire.Suits; i++) Note(PileId.Foundation(i));
-            for (int c = 0; c < Solitaire.Columns; c++) Note(PileId.Tableau(c));
+            for (int i = 0; i < Solitaire.FoundationCount; i++) Note(PileId.Foundation(i));
+            for (int c = 0; c < Solitaire.Piles; c++) Note(PileId.Tableau(c));
         }
 
         void Note(PileId pile)
@@ -678,7 +678,7 @@ namespace CardTable
         bool HitTest(Vector2 at, out PileId pile, out int index)
         {
             // Columns first, the ones a shown card is pulled out of.
-            for (int c = 0; c < Solitaire.Columns; c++)
+            for (int c = 0; c < Solitaire.Piles; c++)
             {
                 var column = _game.Tableau[c];
                 // The search runs from the top card down, so where cards overlap, the one drawn
@@ -693,7 +693,7 @@ namespace CardTable
                 { pile = PileId.Tableau(c); index = -1; return true; }
             }
 
-            for (int f = 0; f < Solitaire.Suits; f++)
+            for (int f = 0; f < Solitaire.FoundationCount; f++)
                 if (CardRect(CardPos(PileId.Foundation(f), 0)).Contains(at))
                 { pile = PileId.Foundation(f); index = _game.Foundations[f].Count - 1; return true; }
 
@@ -732,9 +732,9 @@ namespace CardTable
                 best = pile;
             }
 
-            for (int f = 0; f < Solitaire.Suits; f++)
+            for (int f = 0; f < Solitaire.FoundationCount; f++)
                 Try(PileId.Foundation(f), CardRect(CardPos(PileId.Foundation(f), 0)));
-            for (int c = 0; c < Solitaire.Columns; c++)
+            for (int c = 0; c < Solitaire.Piles; c++)
             {
                 int n = _game.Tableau[c].Count;
                 // A column's landing spot is its last card, or its empty slot when the column is
@@ -924,16 +924,16 @@ namespace CardTable
             // The stock's spot is drawn first, because the pile's cards cover it.
             DrawTexture(slot, CardPos(PileId.Stock, 0));
 
-            for (int f = 0; f < Solitaire.Suits; f++) DrawTexture(_art.AceSlot, CardPos(PileId.Foundation(f), 0));
-            for (int c = 0; c < Solitaire.Columns; c++)
+            for (int f = 0; f < Solitaire.FoundationCount; f++) DrawTexture(_art.AceSlot, CardPos(PileId.Foundation(f), 0));
+            for (int c = 0; c < Solitaire.Piles; c++)
                 if (_game.Tableau[c].Count == 0) DrawTexture(_art.Slot, new Vector2(Column(c), TableauTop));
 
             DrawPile(PileId.Stock, now);
             DrawPile(PileId.Waste, now);
-            for (int f = 0; f < Solitaire.Suits; f++) DrawPile(PileId.Foundation(f), now);
+            for (int f = 0; f < Solitaire.FoundationCount; f++) DrawPile(PileId.Foundation(f), now);
             // Sliding and dragged cards are skipped here and drawn over everything afterwards.
             // Slides are drawn oldest first, so a later dealt card lands on top of an earlier one.
-            for (int c = 0; c < Solitaire.Columns; c++) DrawPile(PileId.Tableau(c), now);
+            for (int c = 0; c < Solitaire.Piles; c++) DrawPile(PileId.Tableau(c), now);
 
             if (_dragging && _dropTarget is PileId target)
             {
