@@ -57,7 +57,8 @@ namespace CardTable
             Table = random.Next(1, int.MaxValue);
             HostId = me;
             _who = new ulong[seats];
-            _bot = new int[seats];
+            // -1 in every seat first, so no bot name counts as taken before it is dealt.
+            _bot = Enumerable.Repeat(-1, seats).ToArray();
             // Seat 0 is always the host's. Every other seat starts as a computer player.
             _who[0] = me;
             _bot[0] = -1;
