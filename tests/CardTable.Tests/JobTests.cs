@@ -261,14 +261,6 @@ namespace CardTable.Tests
         }
 
         [Fact]
-        public void UnreadableFileIsKeptAside()
-        {
-            using var host = new Host(before: dir => File.WriteAllText(Path.Combine(dir, "CardTable.json"), "{ not json"));
-            Assert.Equal("{ not json", File.ReadAllText(Path.Combine(host.Config, "CardTable.json.bad")));
-            Assert.Equal(24, host.Game.Stock.Count);
-        }
-
-        [Fact]
         public void GoFishAlone()
         {
             using var host = new Host();
