@@ -100,7 +100,7 @@ namespace CardTable
         public static Picture Suit(int s)
         {
             var picture = new Picture(7, 7);
-            picture.Stamp(Suits[s], 0, 0, _ => s == 1 || s == 2 ? Red : Ink);
+            picture.Stamp(Suits[s], 0, 0, _ => Cards.IsRed(Cards.Make(s, 1)) ? Red : Ink);
             return picture;
         }
 

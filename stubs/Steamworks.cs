@@ -525,30 +525,19 @@ namespace Steamworks
             return highest;
         }
 
-        // Writes the bytes under a temporary name, then moves them to the number past the highest
-        // in dir, so a reader never sees a half-written file. The number is taken under dir's lock
-        // file, because on Linux a move that mustn't overwrite checks first and then renames, which
-        // lets two copies taking the same number at once overwrite each other.
+        // Writes the bytes as the number past the highest in dir, through a temporary file so a
+        // reader never sees a half-written one. The number is taken and the file moved in while
+        // holding dir's lock file, so two copies can never take the same number.
         internal static bool Publish(string dir, string prefix, string ext, byte[] bytes)
         {
-            string tmp = Path.Combine(Root, "tmp", Guid.NewGuid().ToString("N"));
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(tmp));
-                File.WriteAllBytes(tmp, bytes);
                 Directory.CreateDirectory(dir);
-                using (FileStream held = Lock(dir))
-                {
-                    if (held != null)
-                    {
-                        File.Move(tmp, Path.Combine(dir, prefix + (Highest(dir, prefix, ext) + 1).ToString("D10") + ext), false);
-                        return true;
-                    }
-                }
+                using FileStream held = Lock(dir);
+                return held != null
+                    && WriteAtomically(Path.Combine(dir, prefix + (Highest(dir, prefix, ext) + 1).ToString("D10") + ext), bytes);
             }
-            catch (Exception) { }
-            TryDelete(tmp);
-            return false;
+            catch (Exception) { return false; }
         }
 
         // Holds dir's lock file open, or gives null after about two seconds of trying. .NET makes

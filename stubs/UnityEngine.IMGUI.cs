@@ -62,7 +62,6 @@ namespace UnityEngine
     public sealed class GUIStyleState
     {
         public Color textColor = Color.white;
-        public Texture2D background;
     }
 
     public sealed class GUIStyle
@@ -92,7 +91,7 @@ namespace UnityEngine
 
         public static GUIStyle none => new GUIStyle();
 
-        private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
+        private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor };
 
         // An average glyph is taken as a little over half the font size wide.
         private float Size => fontSize > 0 ? fontSize : 13;
@@ -207,7 +206,7 @@ namespace UnityEngine
         private static Vector2 _mouse;
         private static int _clicks;
         private static float _lastDownAt = -10f;
-        private static Vector2 _lastDownAt2;
+        private static Vector2 _lastDownSpot;
 
         internal static readonly List<Component> Live = new List<Component>();
         internal static List<Drawn> Painting = new List<Drawn>();
@@ -227,9 +226,9 @@ namespace UnityEngine
         public static void MouseDown(float x, float y)
         {
             var at = new Vector2(x, y);
-            _clicks = Time.unscaledTime - _lastDownAt < 0.3f && (at - _lastDownAt2).magnitude < 4f ? _clicks + 1 : 1;
+            _clicks = Time.unscaledTime - _lastDownAt < 0.3f && (at - _lastDownSpot).magnitude < 4f ? _clicks + 1 : 1;
             _lastDownAt = Time.unscaledTime;
-            _lastDownAt2 = at;
+            _lastDownSpot = at;
             Input.Button0Down = Input.Button0Held = true;
             Move(x, y, EventType.MouseDown);
         }

@@ -71,17 +71,16 @@ namespace OnTogetherMods.Shared
             {
                 var frame = new Rect(x, y, size + 2 * pad, size + 2 * pad);
                 x += step;
-                if (!frame.Contains(e.mousePosition)) { if (e.type == EventType.Repaint) Paint(entry, frame, pad, false); continue; }
-                if (e.type == EventType.MouseDown && e.button == 0)
+                bool over = frame.Contains(e.mousePosition);
+                if (over && e.type == EventType.MouseDown && e.button == 0)
                 {
                     entry.Clicked = true;
                     e.Use();
                 }
                 else if (e.type == EventType.Repaint)
                 {
-                    Paint(entry, frame, pad, true);
-                    hovered = entry;
-                    hoveredRect = frame;
+                    Paint(entry, frame, pad, over);
+                    if (over) { hovered = entry; hoveredRect = frame; }
                 }
             }
             if (hovered != null) Tooltip(hovered, hoveredRect, unit);
