@@ -20,12 +20,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths

@@ -44,14 +44,7 @@ namespace Steamworks
     // A file is never lost or reordered, so every send is reliable.
     public enum EP2PSend { k_EP2PSendReliable }
 
-    public enum EP2PSessionError
-    {
-        k_EP2PSessionErrorNone,
-        k_EP2PSessionErrorNotRunningApp,
-        k_EP2PSessionErrorNoRightsToApp,
-        k_EP2PSessionErrorDestinationNotLoggedIn,
-        k_EP2PSessionErrorTimeout,
-    }
+    public enum EP2PSessionError { k_EP2PSessionErrorDestinationNotLoggedIn = 3 }
 
     public struct LobbyChatMsg_t
     {

@@ -29,7 +29,7 @@ namespace UnityEngine
         public static Event current { get; internal set; }
 
         /// <summary>In GUI pixels, y growing down, relative to the innermost clip.</summary>
-        public Vector2 mousePosition { get => _mouse - GUI.ClipOffset; set => _mouse = value + GUI.ClipOffset; }
+        public Vector2 mousePosition => _mouse - GUI.ClipOffset;
 
         public void Use() => type = EventType.Used;
 
@@ -53,7 +53,6 @@ namespace UnityEngine
     {
         public string text;
 
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
 
         public static GUIContent none => new GUIContent("");
@@ -149,7 +148,6 @@ namespace UnityEngine
         public static void EndClip() => Clips.Pop();
         internal static void ResetClips() => Clips.Clear();
 
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", position, content.text, null);
 
@@ -213,12 +211,6 @@ namespace UnityEngine
 
         /// <summary>What the last repaint drew, in drawing order.</summary>
         public static IReadOnlyList<Drawn> Drawn { get; private set; } = new List<Drawn>();
-
-        /// <summary>Errors the behaviours threw, which the engine logs and goes on.</summary>
-        public static int Errors { get; private set; }
-
-        /// <summary>Where the mouse is, in GUI pixels (y down).</summary>
-        public static Vector2 Mouse => _mouse;
 
         public static void MouseMove(float x, float y) => Move(x, y, EventType.MouseMove);
 
@@ -316,7 +308,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
             catch (TargetInvocationException e)
             {
-                Errors++;
                 Console.WriteLine("[Error  :  Engine] " + type.Name + "." + message + ": " + e.InnerException);
             }
         }

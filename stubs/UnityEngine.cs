@@ -30,7 +30,6 @@ namespace UnityEngine
         private static int _nextId;
         internal readonly int InstanceId = ++_nextId;
         internal bool Destroyed;
-        internal bool KeptOnLoad;
 
         public string name;
         public HideFlags hideFlags;
@@ -44,10 +43,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && this == null;
         public override int GetHashCode() => InstanceId;
-        public override string ToString() => name ?? GetType().Name;
 
         public static void Destroy(Object o)
         {
@@ -57,11 +54,8 @@ namespace UnityEngine
             else o.Destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object o)
-        {
-            if (o is Component c) c.gameObject.KeptOnLoad = true;
-            else if (o != null) o.KeptOnLoad = true;
-        }
+        // Nothing here loads another scene's objects, so there is nothing to keep them from.
+        public static void DontDestroyOnLoad(Object o) { }
 
         public static T FindAnyObjectByType<T>() where T : Object
             => Engine.Live.OfType<T>().FirstOrDefault(o => o != null);
@@ -102,8 +96,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _components.Where(c => !c.Destroyed).OfType<T>().FirstOrDefault();
 
-        internal IEnumerable<Component> Components => _components;
-
         private void Attach(Component component)
         {
             component.gameObject = this;
@@ -123,7 +115,6 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-        public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
         internal void DestroyComponent()
@@ -254,10 +245,8 @@ namespace UnityEngine
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
         public override bool Equals(object o) => o is Vector2 v && v == this;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector3
@@ -283,7 +272,7 @@ namespace UnityEngine
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
-        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
+        public Vector2 size => new Vector2(width, height);
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
@@ -301,9 +290,6 @@ namespace UnityEngine
         public static Color clear => new Color(0, 0, 0, 0);
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public static implicit operator Color32(Color c) => new Color32(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
-
-        private static byte Byte(float v) => (byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
     }
 
     public struct Color32
