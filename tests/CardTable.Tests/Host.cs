@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using OnTogetherMods.Shared;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
@@ -11,7 +11,8 @@ using Object = UnityEngine.Object;
 namespace CardTable.Tests
 {
     // The host's part as example/ plays it: the world scene, the game's objects, the plug-in
-    // created on a GameObject as the loader does, frames run and input given.
+    // created on a GameObject as the loader does, frames run and input given. Given a Steam
+    // player, it is signed in to lobby 77 first and Steam's callbacks run before each frame.
     internal sealed class Host : IDisposable
     {
         public readonly string Config;
@@ -20,10 +21,18 @@ namespace CardTable.Tests
         public readonly TaskManager Tasks;
         public readonly StringWriter Log = new StringWriter();
         private readonly TextWriter _console = Console.Out;
+        private readonly ulong _steamId;
+        private readonly string _steamName;
 
-        public Host(string config = null, Action<string> before = null)
+        public Host(string config = null, Action<string> before = null, ulong steamId = 0, string steamName = null)
         {
             Engine.Quit();
+            (_steamId, _steamName) = (steamId, steamName);
+            if (steamId != 0)
+            {
+                Lobby.Use(steamId, steamName);
+                SteamMatchmaking.JoinLobby(new CSteamID(77));
+            }
             Config = config ?? Directory.CreateTempSubdirectory("cardtable").FullName;
             before?.Invoke(Config);
             Paths.ConfigPath = Config;
@@ -33,7 +42,7 @@ namespace CardTable.Tests
             var world = new GameObject("World");
             Input = world.AddComponent<InputManager>();
             Painter = world.AddComponent<QuadPainterGPU>();
-            world.AddComponent<MultiplayerManager>();
+            world.AddComponent<MultiplayerManager>().LobbyCode = steamId != 0 ? "77" : null;
             Tasks = world.AddComponent<TaskManager>();
             world.AddComponent<PlayerPanelController>();
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -51,7 +60,17 @@ namespace CardTable.Tests
 
         public void Frames(int n)
         {
-            for (int i = 0; i < n; i++) Engine.Frame(1f / 60f);
+            for (int i = 0; i < n; i++)
+            {
+                // This process may play other Steam players between frames, so this one is
+                // made current again.
+                if (_steamId != 0)
+                {
+                    Lobby.Use(_steamId, _steamName);
+                    SteamAPI.RunCallbacks();
+                }
+                Engine.Frame(1f / 60f);
+            }
         }
 
         public void Wait(float seconds) => Frames((int)Math.Ceiling(seconds * 60));
@@ -126,7 +145,13 @@ namespace CardTable.Tests
 
         public void Dispose()
         {
+            if (_steamId != 0) Lobby.Use(_steamId, _steamName);
             Engine.Quit();
+            if (_steamId != 0)
+            {
+                SteamMatchmaking.LeaveLobby(new CSteamID(77));
+                SteamAPI.Shutdown();
+            }
             Console.SetOut(_console);
             try { Directory.Delete(Config, true); } catch (IOException) { }
         }

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using Newtonsoft.Json;
-using OnTogetherMods.Shared;
 using Steamworks;
 using TMPro;
 using UnityEngine;
@@ -302,23 +299,24 @@ namespace CardTable.Tests
         public void GoFishTogether()
         {
             using var lobby = new Lobby();
-            Lobby.Player ann = lobby.Join(1001, "Ann"), bob = lobby.Join(1002, "Bob");
+            using var bob = new Host(steamId: 1002, steamName: "Bob");
+            Lobby.Player ann = lobby.Join(1001, "Ann");
+            bob.Open();
+            bob.Press("Go Fish");
+            bob.Click(bob.Board.center);
             lobby.As(ann, () => ann.Tables.StartTable(3, Time.unscaledTime));
-            lobby.Run(() => bob.Tables.Others.Count == 1);
-            TableInfo table = bob.Tables.Others[0];
-            Assert.Equal((1001ul, 3), (table.Host, table.Seats));
+            lobby.Run(bob, () => bob.Shows("Ann's table"));
+            Assert.True(bob.Shows("1 person, 3 seats"));
 
-            lobby.As(bob, () => bob.Tables.Join(table, Time.unscaledTime));
-            lobby.Run(() => bob.Tables.Current != null);
+            bob.Press("Join");
+            lobby.Run(bob, () => bob.Tables.Current != null);
             GoFishView seen = bob.Tables.Current.View;
             Assert.True(seen.MySeat > 0);
             Assert.Equal(1002ul, ann.Tables.Hosting.View.Seats[seen.MySeat].Who);
+            Assert.Equal(ann.Tables.Hosting.Game.Hands[seen.MySeat], seen.Hand);
 
-            var notices = new List<string>();
-            bob.Tables.Notice += (text, who) => notices.Add(text);
             lobby.As(ann, () => ann.Tables.LeaveTable(Time.unscaledTime));
-            lobby.Run(() => notices.Count > 0);
-            Assert.Equal("{name} closed the table", notices[0]);
+            lobby.Run(bob, () => bob.Shows("Ann closed the table"));
             Assert.Null(bob.Tables.Current);
         }
 
@@ -344,40 +342,39 @@ namespace CardTable.Tests
         public void MessageLog()
         {
             using var lobby = new Lobby();
-            Lobby.Player ann = lobby.Join(3001, "Ann"), bob = lobby.Join(3002, "Bob");
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
-            try
-            {
-                Plugin.Settings.DebugLog.Value = true;
-                lobby.Run(() => log.ToString().Contains("Got to all from Bob: HELLO"));
-                Assert.Contains("Sent to all: HELLO", log.ToString());
-                Plugin.Settings.DebugLog.Value = false;
-                int length = log.ToString().Length;
-                lobby.As(ann, () => ann.Tables.StartTable(2, Time.unscaledTime));
-                lobby.Run(() => bob.Tables.Others.Count == 1);
-                Assert.DoesNotContain("TABLE", log.ToString().Substring(length));
-            }
-            finally { Console.SetOut(console); }
+            using var ann = new Host(steamId: 3001, steamName: "Ann");
+            Lobby.Player bob = lobby.Join(3002, "Bob");
+            Host.S.DebugLog.Value = true;
+            ann.Open();
+            ann.Press("Go Fish");
+            ann.Click(ann.Board.center);
+            ann.Press("Start a table");
+            lobby.Run(ann, () => bob.Tables.Others.Count == 1);
+            lobby.As(bob, () => bob.Tables.Join(bob.Tables.Others[0], Time.unscaledTime));
+            lobby.Run(ann, () => bob.Tables.Current != null);
+            Assert.Contains("Got from Bob: JOIN", ann.Log.ToString());
+            Assert.Contains("Sent to Bob: VIEW", ann.Log.ToString());
+
+            Host.S.DebugLog.Value = false;
+            int length = ann.Log.ToString().Length;
+            lobby.As(bob, () => bob.Tables.LeaveTable(Time.unscaledTime));
+            lobby.Run(ann, () => ann.Log.ToString().Contains("Go Fish: 3002 left seat"));
+            Assert.DoesNotContain("Got ", ann.Log.ToString().Substring(length));
+            Assert.DoesNotContain("Sent to", ann.Log.ToString().Substring(length));
         }
     }
 
-    // Players in one Steam lobby, each with the CardNet and tables the window joins together,
-    // taking turns as the current Steam player in this one process.
+    // Players in Steam lobby 77 beside a signed-in Host's plug-in, each with the CardNet and
+    // tables the window joins together, taking turns as the current Steam player in this one
+    // process. The Host's game gives them the lobby code and the plug-in's log and settings.
     internal sealed class Lobby : IDisposable
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("steam").FullName;
         private readonly List<Player> _players = new List<Player>();
-        private readonly GameObject _game;
 
         public Lobby()
         {
             Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", _dir);
-            Plugin.Log ??= new ManualLogSource("Card Table");
-            Plugin.Settings = new Settings(new ConfigFile(Path.Combine(_dir, "test.cfg")));
-            _game = new GameObject("Lobby");
-            _game.AddComponent<MultiplayerManager>().LobbyCode = "77";
         }
 
         public sealed class Player
@@ -391,7 +388,7 @@ namespace CardTable.Tests
         public Player Join(ulong id, string name)
         {
             var p = new Player { Id = id, Name = name, Net = new CardNet() };
-            Use(p);
+            Use(id, name);
             SteamMatchmaking.JoinLobby(new CSteamID(77));
             Assert.Equal(id, p.Net.Me);
             p.Tables = new GoFishTables(p.Net, new System.Random(7));
@@ -405,26 +402,27 @@ namespace CardTable.Tests
 
         public void As(Player p, Action action)
         {
-            Use(p);
+            Use(p.Id, p.Name);
             action();
         }
 
-        private static void Use(Player p)
+        public static void Use(ulong id, string name)
         {
-            Environment.SetEnvironmentVariable("STEAM_STANDIN_ID", p.Id.ToString());
-            Environment.SetEnvironmentVariable("STEAM_STANDIN_NAME", p.Name);
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_ID", id.ToString());
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_NAME", name);
             Assert.True(SteamAPI.Init());
         }
 
-        /// <summary>Frames of a tenth of a second until it holds, 60 s at most.</summary>
-        public void Run(Func<bool> until)
+        /// <summary>A tenth of a second of the host's frames, then the players' turn, until it
+        /// holds, 60 s at most.</summary>
+        public void Run(Host host, Func<bool> until)
         {
             for (int i = 0; i < 600 && !until(); i++)
             {
-                Engine.Frame(0.1f);
+                host.Frames(6);
                 foreach (Player p in _players)
                 {
-                    Use(p);
+                    Use(p.Id, p.Name);
                     SteamAPI.RunCallbacks();
                     p.Net.Update();
                     p.Tables.Update(Time.unscaledTime);
@@ -437,11 +435,10 @@ namespace CardTable.Tests
         {
             foreach (Player p in _players)
             {
-                Use(p);
+                Use(p.Id, p.Name);
                 SteamMatchmaking.LeaveLobby(new CSteamID(77));
                 SteamAPI.Shutdown();
             }
-            Object.Destroy(_game);
             Environment.SetEnvironmentVariable("STEAM_STANDIN_ID", null);
             SteamAPI.Init();
             try { Directory.Delete(_dir, true); } catch (IOException) { }

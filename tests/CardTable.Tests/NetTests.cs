@@ -135,17 +135,6 @@ namespace CardTable.Tests
         }
 
         [Fact]
-        public void JoiningSeatsTheGuestOnBothSides()
-        {
-            var (_, host, guest, seat) = Seated();
-
-            Assert.True(seat > 0);
-            Assert.Same(guest.Joined, guest.Current);
-            Assert.Equal(2ul, host.Hosting.View.Seats[seat].Who);
-            Assert.Equal(host.Hosting.Game.Hands[seat], guest.Joined.View.Hand);
-        }
-
-        [Fact]
         public void AFullTableTurnsTheNextGuestAway()
         {
             var (lobby, host, _, _) = Seated(2);
