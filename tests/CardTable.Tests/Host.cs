@@ -31,7 +31,7 @@ namespace CardTable.Tests
             if (steamId != 0)
             {
                 Lobby.Use(steamId, steamName);
-                SteamMatchmaking.JoinLobby(new CSteamID(77));
+                SteamMatchmaking.JoinLobby(Lobby.Id);
             }
             Config = config ?? Directory.CreateTempSubdirectory("cardtable").FullName;
             before?.Invoke(Config);
@@ -42,7 +42,7 @@ namespace CardTable.Tests
             var world = new GameObject("World");
             Input = world.AddComponent<InputManager>();
             Painter = world.AddComponent<QuadPainterGPU>();
-            world.AddComponent<MultiplayerManager>().LobbyCode = steamId != 0 ? "77" : null;
+            world.AddComponent<MultiplayerManager>().LobbyCode = steamId != 0 ? Lobby.Id.ToString() : null;
             Tasks = world.AddComponent<TaskManager>();
             world.AddComponent<PlayerPanelController>();
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -60,15 +60,12 @@ namespace CardTable.Tests
 
         public void Frames(int n)
         {
+            // This process may play other Steam players between calls, so this one is made
+            // current again.
+            if (_steamId != 0) Lobby.Use(_steamId, _steamName);
             for (int i = 0; i < n; i++)
             {
-                // This process may play other Steam players between frames, so this one is
-                // made current again.
-                if (_steamId != 0)
-                {
-                    Lobby.Use(_steamId, _steamName);
-                    SteamAPI.RunCallbacks();
-                }
+                if (_steamId != 0) SteamAPI.RunCallbacks();
                 Engine.Frame(1f / 60f);
             }
         }
@@ -149,7 +146,7 @@ namespace CardTable.Tests
             Engine.Quit();
             if (_steamId != 0)
             {
-                SteamMatchmaking.LeaveLobby(new CSteamID(77));
+                SteamMatchmaking.LeaveLobby(Lobby.Id);
                 SteamAPI.Shutdown();
             }
             Console.SetOut(_console);

@@ -369,6 +369,7 @@ namespace CardTable.Tests
     // process. The Host's game gives them the lobby code and the plug-in's log and settings.
     internal sealed class Lobby : IDisposable
     {
+        public static readonly CSteamID Id = new CSteamID(77);
         private readonly string _dir = Directory.CreateTempSubdirectory("steam").FullName;
         private readonly List<Player> _players = new List<Player>();
 
@@ -389,7 +390,7 @@ namespace CardTable.Tests
         {
             var p = new Player { Id = id, Name = name, Net = new CardNet() };
             Use(id, name);
-            SteamMatchmaking.JoinLobby(new CSteamID(77));
+            SteamMatchmaking.JoinLobby(Id);
             Assert.Equal(id, p.Net.Me);
             p.Tables = new GoFishTables(p.Net, new System.Random(7));
             p.Net.Broadcasted += (from, words) => p.Tables.OnBroadcast(from, words, Time.unscaledTime);
@@ -436,7 +437,7 @@ namespace CardTable.Tests
             foreach (Player p in _players)
             {
                 Use(p.Id, p.Name);
-                SteamMatchmaking.LeaveLobby(new CSteamID(77));
+                SteamMatchmaking.LeaveLobby(Id);
                 SteamAPI.Shutdown();
             }
             Environment.SetEnvironmentVariable("STEAM_STANDIN_ID", null);
