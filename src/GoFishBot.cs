@@ -63,10 +63,10 @@ namespace CardTable
                     _hasNot[e.Target, e.Rank] = true;
                     break;
                 case FishEventKind.Fish:
-                    // A Fish with a rank of 0 or more marks that rank as held by the fisher. With
-                    // a negative rank but a positive count, the card isn't noted, yet the hand
-                    // grew, so earlier "doesn't hold" notes are dropped.
-                    if (e.Rank >= 0) _has[e.Seat, e.Rank] = true;
+                    // A Fish with a rank of 0 or more marks that rank as held by the fisher, and
+                    // no longer as not held. With a negative rank but a positive count, the card
+                    // isn't noted, yet the hand grew, so earlier "doesn't hold" notes are dropped.
+                    if (e.Rank >= 0) { _has[e.Seat, e.Rank] = true; _hasNot[e.Seat, e.Rank] = false; }
                     else if (e.Count > 0) ClearHasNot(e.Seat);
                     break;
                 case FishEventKind.Draw:
