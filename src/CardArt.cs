@@ -40,9 +40,9 @@ namespace CardTable
             pixel[0, 0] = 0xFFFFFFFF;
             Pixel = Make(pixel);
             FishTable = Make(CardPixels.FishTable(tableWidth, tableHeight, rim,
-                66, 117, 54, 30));
+                GoFishBoard.PondX, GoFishBoard.PondY, GoFishBoard.PondRX, GoFishBoard.PondRY));
             for (int k = 1; k <= 13; k++) BookTiles[k] = Make(CardPixels.BookTile(k));
-            Badge = Make(CardPixels.Badge(11));
+            Badge = Make(CardPixels.Badge(GoFishBoard.BadgeSize));
         }
 
         private Texture2D Make(Picture picture)

@@ -984,8 +984,8 @@ namespace CardTable
             GUI.Label(new Rect(sx, y, U(64), row), "Players", _textStyle);
             sx += U(64);
             // The setting is read clamped to 2 to 6, whatever is stored.
-            int pick = Mathf.Clamp(S.GoFishSeats.Value, 2, 6);
-            for (int n = 2; n <= 6; n++)
+            int pick = Mathf.Clamp(S.GoFishSeats.Value, GoFish.MinSeats, GoFish.MaxSeats);
+            for (int n = GoFish.MinSeats; n <= GoFish.MaxSeats; n++)
             {
                 // This is a copy per pass, since the for loop's variable is shared by every lambda
                 // that captures it.
@@ -997,7 +997,7 @@ namespace CardTable
             float start = U(130);
             if (GUI.Button(new Rect(x + wide - start, y, start, row), "Start a table", _buttonStyle))
             {
-                _clicks.Add(() => { _tables.StartTable(Mathf.Clamp(S.GoFishSeats.Value, 2, 6), Time.unscaledTime); _notice = null; });
+                _clicks.Add(() => { _tables.StartTable(Mathf.Clamp(S.GoFishSeats.Value, GoFish.MinSeats, GoFish.MaxSeats), Time.unscaledTime); _notice = null; });
             }
             y += row + U(4);
             bool connected = _tables.InLobby;

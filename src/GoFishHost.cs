@@ -48,7 +48,7 @@ namespace CardTable
         {
             // Seats are clamped to 2..6, the same range GoFishView.Valid accepts; a view from a
             // wider table would be refused by every guest.
-            seats = Math.Max(2, Math.Min(6, seats));
+            seats = Math.Max(GoFish.MinSeats, Math.Min(GoFish.MaxSeats, seats));
             _random = random;
             _send = send;
             _broadcast = broadcast;

@@ -130,7 +130,7 @@ namespace CardTable
             int seats = Seats.Length;
             // The same 2..6 seats the host clamps to. MySeat may be -1, and cards are numbered
             // 0..51.
-            return seats >= 2 && seats <= 6 && Turn >= 0 && Turn < seats
+            return seats >= GoFish.MinSeats && seats <= GoFish.MaxSeats && Turn >= 0 && Turn < seats
                 && MySeat >= -1 && MySeat < seats && Pond >= 0 && Pond <= 52
                 && Hand.All(c => c >= 0 && c < 52)
                 && Seats.All(s => s.Cards >= 0 && s.Cards <= 52 && s.Books.All(r => r >= 1 && r <= 13))

@@ -779,7 +779,7 @@ namespace CardTable
             try
             {
                 Layout();
-                if (_art == null) _art = new CardArt(TableWidth, TableHeight, 4);
+                if (_art == null) _art = new CardArt(TableWidth, TableHeight, Rim);
                 MakeStyles();
                 DrawWindow();
             }
