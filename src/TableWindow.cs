@@ -63,7 +63,7 @@ namespace CardTable
         /// that are dealt.</summary>
         const float SlideTime = 0.16f, DealGap = 0.03f;
 
-        /// <summary>How long each conversion step of the automatic finish stays on screen.</summary>
+        /// <summary>How long each step of the automatic finish stays on screen.</summary>
         const float AutoStepTime = 0.09f;
 
         /// <summary>How long after a change the game is saved, how long the new game button
@@ -89,7 +89,8 @@ namespace CardTable
 
         // ---- state ----
 
-        static Settings S => Plugin.Settings; readonly List<Action> _clicks = new List<Action>();
+        static Settings S => Plugin.Settings;
+        readonly List<Action> _clicks = new List<Action>();
         ClickBlocker _blocker;
         Rect _screenRect;
         /// <summary>
@@ -162,8 +163,6 @@ namespace CardTable
         GUIStyle _boxStyle, _titleStyle, _hintStyle, _buttonStyle, _tabOnStyle, _statusStyle;
         GUIStyle _bigStyle, _centreStyle, _helpStyle;
 
-        public TableWindow() { }
-
         static readonly Color Dim = new Color(1, 1, 1, 0.6f);
         static readonly Color Gold = new Color32(245, 208, 97, 255);
         static readonly Color Shade = new Color(0, 0, 0, 0.6f);
@@ -235,7 +234,7 @@ namespace CardTable
         {
             try
             {
-                bool onMenu = SceneManager.GetActiveScene().buildIndex == WorldScene;
+                bool inWorld = SceneManager.GetActiveScene().buildIndex == WorldScene;
 
                 // The icon click is recorded in OnGUI and consumed once here, so it toggles
                 // exactly once.
@@ -243,10 +242,10 @@ namespace CardTable
                 _iconClicked = false;
                 // The window key is ignored while IsTyping is true, so typing the key into text
                 // doesn't toggle the window.
-                if (onMenu && (icon || (S.WindowKey.Value != KeyCode.None
+                if (inWorld && (icon || (S.WindowKey.Value != KeyCode.None
                         && Input.GetKeyDown(S.WindowKey.Value) && !IsTyping()))) Toggle();
 
-                if (!onMenu && _open) Close();
+                if (!inWorld && _open) Close();
 
                 // Apply what the body's GUI described.
                 var applied = _clicks.ToList();
@@ -261,7 +260,7 @@ namespace CardTable
                 // closed; the Solitaire clock runs only while its game is shown.
                 _net.Update();
                 // Outside this scene any seat at a Go Fish table is given up.
-                if (!onMenu && (_tables.Hosting != null || _tables.Joined != null)) _tables.LeaveTable(now);
+                if (!inWorld && (_tables.Hosting != null || _tables.Joined != null)) _tables.LeaveTable(now);
                 _tables.Update(now);
                 _fish.Update(now, _open && FishTab && !PanelStack.Hidden);
                 // The Solitaire clock runs only while its tab is shown, and only from the first
@@ -1255,24 +1254,7 @@ namespace CardTable
                 "Your game keeps when you close the window or the game.\n\n" +
                 "Click to close.";
 
-            string text = FishTab
-                ? "<b>How to play Go Fish</b>\n" +
-                  "Collect books: all four cards of a rank. On your turn, click a card in your " +
-                  "hand to pick its rank, then click a player to ask them for that rank. They hand " +
-                  "over every card of it they have, and you go again. If they have none, they say " +
-                  "\"Go fish!\" and you draw a card from the pond; if it's the rank you asked for, " +
-                  "you go again. If your hand runs out, you draw a card on your turn. Once all 13 " +
-                  "books are down, the most books wins.\n\n" +
-
-                  "<b>Tables</b>\n" +
-                  "Start a table to play against computer players. Anyone in your session with " +
-                  "Card Table can join it from their Go Fish tab, taking a computer player's seat " +
-                  "(and its cards). If someone leaves, a computer player takes over. With other " +
-                  "people at the table, a player who doesn't move for 45 seconds gets a computer " +
-                  "move. Closing the window keeps your seat (the icon shows a dot when it's your " +
-                  "turn); Leave table gives it up.\n\n" +
-                  "Click to close."
-                : help;
+            string text = FishTab ? GoFishBoard.HelpText : help;
 
             float width = Mathf.Min(_table.width - Units(24f), Units(520f));
             // The help box fits its wrapped text, capped at the table's height less a margin.
