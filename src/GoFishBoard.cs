@@ -1,15 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Newtonsoft.Json;
-using Steamworks;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace CardTable
 {
@@ -310,7 +302,7 @@ namespace CardTable
             int askee = -1;
             // Each animated event starts EventGap after the one before. An ask, a fish and a book
             // start at now, now + 0.5 and now + 1.0.
-            float at2 = now;
+            float eventStart = now;
             foreach (FishEvent e in fired)
             {
                 switch (e.Kind)
@@ -318,11 +310,11 @@ namespace CardTable
                     case FishEventKind.Ask:
                     {
                         // The question first, then who has it, then any cards moving over.
-                        Say(e.Seat, "Any " + Plural(e.Rank) + "?", at2);
-                        Say(e.Target, e.Count == 0 ? "Go fish!" : "Here you go!", at2 + AnswerDelay);
+                        Say(e.Seat, "Any " + Plural(e.Rank) + "?", eventStart);
+                        Say(e.Target, e.Count == 0 ? "Go fish!" : "Here you go!", eventStart + AnswerDelay);
                         if (e.Count != 0 && watch)
                         {
-                            float pass = at2 + AnswerDelay;
+                            float pass = eventStart + AnswerDelay;
                             if (e.Seat == me)
                             {
                                 askee = e.Target;
@@ -361,18 +353,18 @@ namespace CardTable
                                 int card = got.Where(c => !placed.Contains(c)).OrderBy(c => e.Rank >= 0 && Cards.Rank(c) == e.Rank ? 0 : 1).DefaultIfEmpty(-1).First();
                                 if (card >= 0)
                                 {
-                                    _slides[card] = new Slide { From = PondSpot(), Start = at2 };
+                                    _slides[card] = new Slide { From = PondSpot(), Start = eventStart };
                                     placed.Add(card);
                                 }
                             }
                             else
                             {
-                                AddFly(-1, PondSpot(), CardSpot(e.Seat), at2, false);
+                                AddFly(-1, PondSpot(), CardSpot(e.Seat), eventStart, false);
                             }
                         }
                         // The "Got" line comes 0.3s after the draw starts, and only when a fish
                         // turned up a known rank.
-                        if (e.Kind == FishEventKind.Fish && e.Rank >= 0) Say(e.Seat, "Got " + Single(e.Rank) + "!", at2 + 0.3f);
+                        if (e.Kind == FishEventKind.Fish && e.Rank >= 0) Say(e.Seat, "Got " + Single(e.Rank) + "!", eventStart + 0.3f);
                         break;
                     }
                     case FishEventKind.Book:
@@ -390,18 +382,18 @@ namespace CardTable
                                 // Only cards that left your own hand are Early. They're no longer
                                 // in the hand being drawn, so without it they would blink out
                                 // before flying.
-                                AddFly(card, from, BookSpot(e.Seat), at2 + suit * 0.05f, e.Seat == me && old.Hand.Contains(card));
+                                AddFly(card, from, BookSpot(e.Seat), eventStart + suit * 0.05f, e.Seat == me && old.Hand.Contains(card));
                             }
                         }
                         break;
                     }
                     case FishEventKind.Join:
-                        if (e.Seat != me) Say(e.Seat, "Hello!", at2);
+                        if (e.Seat != me) Say(e.Seat, "Hello!", eventStart);
                         break;
                 }
                 // Join, Deal, Out, Leave and Over take no time of their own, so they don't push
                 // back what follows.
-                if (e.Kind == FishEventKind.Ask || e.Kind == FishEventKind.Fish || e.Kind == FishEventKind.Draw || e.Kind == FishEventKind.Book) at2 += EventGap;
+                if (e.Kind == FishEventKind.Ask || e.Kind == FishEventKind.Fish || e.Kind == FishEventKind.Draw || e.Kind == FishEventKind.Book) eventStart += EventGap;
             }
 
             // With animations off, any slides set above are cleared so the hand snaps into place.
@@ -757,8 +749,8 @@ namespace CardTable
             {
                 float t = (now - fly.Start) / FlyTime;
                 if (t < 0 && !fly.Early) continue; // Not off yet: only a card leaving your hand waits where it was.
-                Vector2 at2 = Vector2.Lerp(fly.From, fly.To, Ease(Mathf.Clamp01(t)));
-                Tex(fly.Card >= 0 ? art.Faces[fly.Card] : art.Back, at2);
+                Vector2 flyAt = Vector2.Lerp(fly.From, fly.To, Ease(Mathf.Clamp01(t)));
+                Tex(fly.Card >= 0 ? art.Faces[fly.Card] : art.Back, flyAt);
             }
 
             // Only bubbles that have started. Each seat shows just its latest.
