@@ -152,7 +152,7 @@ namespace CardTable
             for (int n = 0; n < MaxPacketsPerFrame; n++)
             {
                 if (!SteamNetworking.IsP2PPacketAvailable(out uint size, Channel)) break;
-                if (size > (uint)_packet.Length) _packet = new byte[(int)size];
+                if (size > _packet.Length) _packet = new byte[(int)size];
                 if (!SteamNetworking.ReadP2PPacket(_packet, size, out uint read, out CSteamID sender, Channel)) break;
                 Handle(sender, _packet, (int)read, Direct, "from");
             }
